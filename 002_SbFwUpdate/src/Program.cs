@@ -58,6 +58,57 @@ namespace SbFwUpdate
 {
 	static class Program
 	{
+		/**
+		   The program entry: /? prints the help, /Task <task> /silent runs the task without a
+		   window (exit code 0 on success, 1 otherwise), anything else opens the wizard.
+		*/
+		[STAThread]
+		static int Main (string[] args)
+		{
+			var cmdLine = new WizardCmdLine (args);
+
+			if (cmdLine.HasArgument ("?")) {
+				CommonLib.ConsoleIO.Console.WriteOutput (AssemblyTitle + "\n\n" + CmdLineDescription + Copyright + "\n\n" + License);
+				return 0;
+			}
+
+			var defaults = new Update {
+				TaskAction = cmdLine.Task,
+				InputPath = cmdLine.GetArgument ("LoadDFU") ?? string.Empty,
+			};
+
+			if (cmdLine.Silent) {
+				if (!defaults.TaskAction.IsValid) {
+					OutputMessage (_("Unknown or missing update task."), EventLogEntryType.Error);
+					return 1;
+				}
+
+				defaults.LogEvent = OutputMessage;
+				defaults.DeviceChanged += defaults.LogDeviceChanged;
+				defaults.CheckDevices ();
+				try {
+					return defaults.RunTaskAsync ().GetAwaiter ().GetResult () ? 0 : 1;
+				}
+				catch (Exception ex) {
+					// e.g. the card was taken out before the device could be switched to DFU mode
+					OutputMessage (ex.Message, EventLogEntryType.Error);
+					return 1;
+				}
+			}
+
+			Application.EnableVisualStyles ();
+			Application.SetCompatibleTextRenderingDefault (false);
+
+			var wizard = new Wizard (defaults,
+			                         cmdLine.HasArgument ("ExtendedMode") ? ChyWizardLib.ChyWizardBase.Flags.ExtendedMode : ChyWizardLib.ChyWizardBase.Flags.None,
+			                         cmdLine.HasArgument ("RecordTask") ? cmdLine.GetArgument ("RecordTask") ?? string.Empty : null);
+			if (int.TryParse (cmdLine.GetArgument ("SearchDelay"), out var delay))
+				wizard.DeviceSearchDelay = delay;
+
+			Application.Run (wizard);
+			return 0;
+		}
+
 		// general about
 		public static string Copyright
 		{

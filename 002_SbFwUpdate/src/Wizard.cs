@@ -146,7 +146,7 @@ namespace SbFwUpdate
         {
             comboBoxDevices.Tag = null;
 
-            SetDevicePageState(Update.DeviceState.None);
+            SetDevicePageState(SbFwUpdate.Update.DeviceState.None);
         }
 
         private void ValidateDevicePage()
@@ -169,9 +169,9 @@ namespace SbFwUpdate
         {
             // The state carries an action part and a severity part in separate bit ranges, so each
             // mask is switched on independently.
-            switch (state & Update.DeviceState.ActionMask)
+            switch (state & SbFwUpdate.Update.DeviceState.ActionMask)
             {
-            case Update.DeviceState.None:
+            case SbFwUpdate.Update.DeviceState.None:
                 UpdateReaders();
 
                 // A null NextPage together with AllowNext false keeps Commit from forcing DFU mode
@@ -180,7 +180,7 @@ namespace SbFwUpdate
                 wizpgDevice.AllowNext = false;
                 labelContinueMsg.Text = string.Empty;
                 break;
-            case Update.DeviceState.CanUpdate:
+            case SbFwUpdate.Update.DeviceState.CanUpdate:
                 UpdateReaders();
 
                 NextButtonText = _("&Upload");
@@ -188,7 +188,7 @@ namespace SbFwUpdate
                 wizpgDevice.AllowNext = true;
                 labelContinueMsg.Text = _("Click Upload to continue or Cancel to exit.");
                 break;
-            case Update.DeviceState.NeedDfu:
+            case SbFwUpdate.Update.DeviceState.NeedDfu:
                 UpdateReaders(false);
 
                 NextButtonText = null;
@@ -200,7 +200,7 @@ namespace SbFwUpdate
                 // runs.
                 MonitorCard();
                 break;
-            case Update.DeviceState.NeedCard:
+            case SbFwUpdate.Update.DeviceState.NeedCard:
                 UpdateReaders(false);
 
                 NextButtonText = null;
@@ -208,7 +208,7 @@ namespace SbFwUpdate
                 labelContinueMsg.Text = _("Please insert a readable card into the SECURE BOARD device's card reader.");
                 MonitorCard();
                 break;
-            case Update.DeviceState.MustSelect:
+            case SbFwUpdate.Update.DeviceState.MustSelect:
                 UpdateReaders(true);
 
                 NextButtonText = null;
@@ -218,7 +218,7 @@ namespace SbFwUpdate
                 wizpgDevice.AllowNext = true;
                 labelContinueMsg.Text = _("Click Next to continue or Cancel to exit.");
                 break;
-            case Update.DeviceState.NoDevice:
+            case SbFwUpdate.Update.DeviceState.NoDevice:
                 UpdateReaders();
 
                 wizpgDevice.AllowNext = false;
@@ -229,16 +229,16 @@ namespace SbFwUpdate
             wizpgDevice.Text = message;
             labelDeviceMsg.Text = extra;
 
-            switch (state & Update.DeviceState.SeverityMask)
+            switch (state & SbFwUpdate.Update.DeviceState.SeverityMask)
             {
-            case Update.DeviceState.None:
-            case Update.DeviceState.Information:
+            case SbFwUpdate.Update.DeviceState.None:
+            case SbFwUpdate.Update.DeviceState.Information:
                 SetDeviceSeverity();
                 break;
-            case Update.DeviceState.Warning:
+            case SbFwUpdate.Update.DeviceState.Warning:
                 SetDeviceSeverity(CommonLib.Properties.Resources.Warning_32);
                 break;
-            case Update.DeviceState.Error:
+            case SbFwUpdate.Update.DeviceState.Error:
                 SetDeviceSeverity(CommonLib.Properties.Resources.Failed_32);
                 break;
             }
@@ -339,7 +339,7 @@ namespace SbFwUpdate
                     // cancellation are posted to it.
                     wizpgDevice.BeginInvoke(new Action(() =>
                     {
-                        SetDevicePageState(Update.DeviceState.Error, _("Wait for smart card insertion failed"), e.Message);
+                        SetDevicePageState(SbFwUpdate.Update.DeviceState.Error, _("Wait for smart card insertion failed"), e.Message);
                         CancelCardMonitor();
                     }));
                 };

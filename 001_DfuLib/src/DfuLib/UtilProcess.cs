@@ -40,6 +40,8 @@ namespace DfuLib
             return true;
         }
 
+        public int ExitCode => _process.ExitCode;
+
         public async Task<bool> RunAsync()
         {
             SetAsyncOutputHandler();

@@ -3,8 +3,6 @@ using System.Windows.Forms;
 
 namespace Simulate
 {
-    class SimulatedFailureException : Exception { }
-
     /// <summary>
     /// Lets the user choose the outcome of an action: pressing Yes returns normally, and No or
     /// closing the dialog throws SimulatedFailureException.
