@@ -36,6 +36,14 @@ namespace SbFwUpdate.Tests
             }
         }
 
+        [Fact]
+        public void HelpNamesTheSwitchesAndTheLicences()
+        {
+            Assert.Equal(0, Main(out var output, out _, "/?"));
+            Assert.Contains("[/RecordTask [<path to batch file>]]", output);
+            Assert.Contains("Redistribution and use in source and binary forms", output);
+        }
+
         private static int Main(out string output, out string error, params string[] args)
         {
             var stdout = new StringWriter();
