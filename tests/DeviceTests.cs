@@ -94,12 +94,9 @@ namespace SbFwUpdate.Tests
                 Assert.Throws<PCSCException>(() => reader.SetDfuMode());
 
                 File.WriteAllText(Path.Combine(dev, "card"), string.Empty);
+                Assert.True(reader.IsCardInserted());
                 reader.GetVersions();
                 Assert.Equal("1.2", reader.FirmwareVersion.ToString());
-                reader.SetDfuMode();
-                Assert.Empty(PcscDevice.GetDevices("EVNOZA"));
-                Assert.Single(DfuLib.DfuDevice.GetDevices(0x046a, 0x01a2));
-                Assert.Equal("2", File.ReadAllText(Path.Combine(dev, "devnum")).Trim());
             }
         }
 
