@@ -31,6 +31,10 @@ namespace SbFwUpdate.Tests
                 Assert.Equal(1, Main(out _, out var error, "/Task", "UpdateFW", "/LoadDFU", path, "/silent"));
                 Assert.Contains("No SECURE BOARD device found", error);
 
+                folder.AddDevice("1-1");
+                Assert.Equal(1, Main(out _, out error, "/Task", "UpdateFW", "/LoadDFU", path, "/silent"));
+                Assert.Contains("requires a smart card", error);
+
                 Assert.Equal(1, Main(out _, out error, "/Task", "Format", "/silent"));
                 Assert.Contains("Unknown or missing update task", error);
             }

@@ -90,7 +90,7 @@ namespace SbFwUpdate
 					return defaults.RunTaskAsync ().GetAwaiter ().GetResult () ? 0 : 1;
 				}
 				catch (Exception ex) {
-					// e.g. the card was taken out before the device could be switched to DFU mode
+					// e.g. a reader without a card cannot be switched to DFU mode
 					OutputMessage (ex.Message, EventLogEntryType.Error);
 					return 1;
 				}
