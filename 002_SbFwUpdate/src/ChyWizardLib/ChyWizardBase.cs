@@ -167,12 +167,12 @@ namespace ChyWizardLib
         /// <summary>
         /// Called when a task has been chosen, before its pages are shown.
         /// </summary>
-        protected virtual void ResetWizardPages() => ResetRunTaskPage();
+        protected virtual void ResetWizardPages() { }
 
         /// <summary>
         /// Called when the result page starts the task again.
         /// </summary>
-        protected virtual void OnWizardRestarting() => ResetRunTaskPage();
+        protected virtual void OnWizardRestarting() { }
 
         /// <summary>
         /// Stops watching for devices; called when the wizard closes.
