@@ -121,7 +121,7 @@ namespace AeroWizard
             _title.Text = page?.Text;
             _back.Enabled = _path.Count > 1 && page.AllowBack;
             _next.Enabled = page?.AllowNext == true;
-            _next.Text = NextButtonText ?? (page?.IsFinishPage == true ? "&Finish" : "&Next >");
+            _next.Text = page?.IsFinishPage == true ? "&Finish" : NextButtonText ?? "&Next >";
             _cancel.Enabled = page?.AllowCancel != false;
         }
 

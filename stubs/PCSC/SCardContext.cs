@@ -90,18 +90,16 @@ namespace PCSC
         public static string[] GetDevices()
         {
             var root = Environment.GetEnvironmentVariable("USB_DEVICES_DIR") ?? "/sys/bus/usb/devices";
-            if (!Directory.Exists(root))
-                throw new PCSCException(SCardError.NoService);
-
-            return Directory.GetDirectories(root).OrderBy(dev => dev, StringComparer.Ordinal).ToArray();
+            try { return Directory.GetDirectories(root).OrderBy(dev => dev, StringComparer.Ordinal).ToArray(); }
+            catch (DirectoryNotFoundException) { throw new PCSCException(SCardError.NoService); }
         }
 
         public static string FindReader(string readerName) => GetDevices().FirstOrDefault(dev => Read(dev, "reader") == readerName);
 
         public static string Read(string dev, string file)
         {
-            var path = Path.Combine(dev, file);
-            return File.Exists(path) ? File.ReadAllText(path).Trim() : null;
+            try { return File.ReadAllText(Path.Combine(dev, file)).Trim(); }
+            catch (IOException) { return null; }
         }
     }
 }

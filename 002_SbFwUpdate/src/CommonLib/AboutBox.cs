@@ -18,7 +18,7 @@ namespace CommonLib
             ClientSize = new Size(520, 340);
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = MinimizeBox = false;
-            StartPosition = FormStartPosition.CenterParent;
+            StartPosition = FormStartPosition.CenterScreen;
 
             var buttonOk = new Button { Text = _("OK"), DialogResult = DialogResult.OK, Location = new Point(433, 305), Size = new Size(75, 23) };
             Controls.Add(buttonOk);

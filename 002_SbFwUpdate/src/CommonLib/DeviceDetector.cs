@@ -51,10 +51,11 @@ namespace CommonLib
         {
             var devices = new Dictionary<string, string>();
             var root = Environment.GetEnvironmentVariable("USB_DEVICES_DIR") ?? "/sys/bus/usb/devices";
-            if (!Directory.Exists(root))
-                return devices;
+            string[] folders;
+            try { folders = Directory.GetDirectories(root); }
+            catch (DirectoryNotFoundException) { return devices; }
 
-            foreach (var dev in Directory.GetDirectories(root))
+            foreach (var dev in folders)
             {
                 var vendor = Read(dev, "idVendor");
                 var product = Read(dev, "idProduct");
