@@ -14,7 +14,7 @@ namespace SbFwUpdate.Tests
     public class DeviceTests
     {
         [Theory]
-        [InlineData(0, 0, 0, (int)(State.CanUpdate | State.MustSelect | State.Information | State.Warning))]
+        [InlineData(0, 0, 0, (int)(State.NoDevice | State.Warning))]
         [InlineData(1, 0, 0, (int)(State.NeedCard))]
         [InlineData(1, 1, 0, (int)(State.NeedDfu))]
         [InlineData(2, 1, 0, (int)(State.MustSelect))]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -21,6 +22,12 @@ namespace SbFwUpdate.Tests
                 folder.AddDevice("1-1", dfu: true);
                 Assert.Equal("1-1", DfuDevice.GetDevices(0x046a, 0x01a2).Single().Path);
                 Assert.Empty(DfuDevice.GetDevices(0x046a, 0x01a3));
+
+                // with no dfu-util on PATH, the failed start itself is thrown
+                var path = Environment.GetEnvironmentVariable("PATH");
+                Environment.SetEnvironmentVariable("PATH", folder.Root);
+                try { Assert.Throws<Win32Exception>(() => DfuDevice.GetDevices(0x046a, 0x01a2)); }
+                finally { Environment.SetEnvironmentVariable("PATH", path); }
             }
         }
 

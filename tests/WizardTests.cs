@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using AeroWizard;
 using ChyWizardLib;
@@ -80,6 +81,23 @@ namespace SbFwUpdate.Tests
                 }
 
                 Assert.Equal(File.ReadAllBytes(path), File.ReadAllBytes(Path.Combine(dev, "download.dfu")));
+            }
+        }
+
+        [Fact]
+        public void DeviceEventOfTheKeyboardInAnyCaseChecksTheDevices()
+        {
+            using (var folder = new DeviceFolder())
+            using (var wizard = new Wizard(new Update { TaskAction = UpdateTask.UpdateFirmware, InputPath = folder.MakeDfuFile("Firmware") }))
+            {
+                var pages = Show(wizard);
+                var handleDeviceEvent = typeof(Wizard).GetMethod("HandleDeviceEvent", BindingFlags.NonPublic | BindingFlags.Instance);
+
+                // a path of another form is passed over; a lowercase USB path is the keyboard's
+                handleDeviceEvent.Invoke(wizard, new object[] { new CommonLib.MonitorDeviceEventArgs(@"\\?\HID#VID_046A&PID_01A2&MI_00#7&1") });
+                handleDeviceEvent.Invoke(wizard, new object[] { new CommonLib.MonitorDeviceEventArgs(@"\\?\usb#vid_046a&pid_01a2#5&1") });
+                Pump(() => pages.Pages.Single(p => p.Name == "wizpgDevice").Text == "No SECURE BOARD device found");
+                wizard.Close();
             }
         }
 

@@ -166,7 +166,7 @@ namespace SbFwUpdate
 
                 // No device found
 
-                OnDeviceChanged(DeviceState.CanUpdate | DeviceState.MustSelect | DeviceState.Information | DeviceState.Warning,
+                OnDeviceChanged(DeviceState.NoDevice | DeviceState.Warning,
                     SR._("No SECURE BOARD device found"), MsgNoDevice());
             }
             catch (Exception ex)
@@ -544,8 +544,7 @@ namespace SbFwUpdate
         /// <summary>
         /// Each nibble holds one value, not a set of flags. For example, NeedCard 0x03 equals
         /// CanUpdate|NeedDfu. Combine at most one action and one severity, and test them through
-        /// ActionMask and SeverityMask. CheckDevices' combination of CanUpdate|MustSelect reads as
-        /// action 0x05, the same as NoDevice.
+        /// ActionMask and SeverityMask.
         /// </summary>
         [Flags]
         public enum DeviceState

@@ -298,9 +298,9 @@ namespace SbFwUpdate
         private void HandleDeviceEvent(CommonLib.MonitorDeviceEventArgs e)
         {
             // match vid and pid of USB device path
-            Match m = Regex.Match(e.Name, @"\\USB#VID_([0-9a-fA-F]+)&PID_([0-9a-fA-F]+)#");
+            Match m = Regex.Match(e.Name, @"\\USB#VID_([0-9a-fA-F]+)&PID_([0-9a-fA-F]+)#", RegexOptions.IgnoreCase);
 
-            if ((Defaults as Update)?.IsMonitoredDevice(ushort.Parse(m.Groups[1].Value, NumberStyles.HexNumber), ushort.Parse(m.Groups[2].Value, NumberStyles.HexNumber)) == true)
+            if (m.Success && (Defaults as Update)?.IsMonitoredDevice(ushort.Parse(m.Groups[1].Value, NumberStyles.HexNumber), ushort.Parse(m.Groups[2].Value, NumberStyles.HexNumber)) == true)
             {
                 // wait a moment before updating
                 Task.Delay(DeviceSearchDelay).ContinueWith(_ =>

@@ -174,9 +174,9 @@ namespace DfuLib
         public void Dispose()
         {
             _process?.Dispose();
-            _taskExit?.Dispose();
-            _taskError?.Dispose();
-            _taskOutput?.Dispose();
+            if (_taskExit?.IsCompleted == true) _taskExit.Dispose();
+            if (_taskError?.IsCompleted == true) _taskError.Dispose();
+            if (_taskOutput?.IsCompleted == true) _taskOutput.Dispose();
             _process?.Dispose();
         }
 
