@@ -13,15 +13,15 @@ namespace DfuLib
 
         public new class Factory : Suffix.Factory
         {
-            public static new DfuSuffix Read(string path) => Read<DfuSuffix>(path);
-            internal new static DfuSuffix Read(BinaryReader reader) => Read<DfuSuffix>(reader);
+            public static DfuSuffix Read(string path) => Read<DfuSuffix>(path);
+            internal static DfuSuffix Read(BinaryReader reader) => Read<DfuSuffix>(reader);
 
-            public static new DfuSuffix Create(byte[] buffer) => Create<DfuSuffix>(buffer);
+            public static DfuSuffix Create(byte[] buffer) => Create<DfuSuffix>(buffer);
             /// <summary>
             /// Round-trips the given suffix through its bytes; returns null instead of throwing
             /// when those bytes do not parse.
             /// </summary>
-            public static new DfuSuffix Create(Suffix suffix)
+            public static DfuSuffix Create(Suffix suffix)
             {
                 try { return Create(suffix.ToArray()); }
                 catch (Exception) { return null; }

@@ -110,12 +110,12 @@ namespace DfuLib
                 if (_crc_table == null)
                 {
                     _crc_table = new uint[256];
-                    for (uint index2 = 0; index2 < 256; index2++)
+                    for (uint entry = 0; entry < 256; entry++)
                     {
-                        uint res = index2;
+                        uint res = entry;
                         for (int bit = 8; bit > 0; bit--)
                             res = ((res & 1) == 1) ? (res >> 1) ^ Polynomial : (res >> 1);
-                        _crc_table[index2] = res;
+                        _crc_table[entry] = res;
                     }
                 }
 

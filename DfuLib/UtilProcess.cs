@@ -177,7 +177,6 @@ namespace DfuLib
             if (_taskExit?.IsCompleted == true) _taskExit.Dispose();
             if (_taskError?.IsCompleted == true) _taskError.Dispose();
             if (_taskOutput?.IsCompleted == true) _taskOutput.Dispose();
-            _process?.Dispose();
         }
 
         #endregion
