@@ -22,7 +22,7 @@ namespace SbFwUpdate
     internal class Wizard : ChyWizardBase
     {
         private CommonLib.DeviceDetector _deviceDetector;
-        private CardMonitor _cardDetector;
+        private CardMonitor _cardMonitor;
 
 
         public int DeviceSearchDelay { get; set; } = 50;
@@ -320,20 +320,20 @@ namespace SbFwUpdate
         private void MonitorCard()
         {
             // must be called by UI thread
-            if (_cardDetector == null)
+            if (_cardMonitor == null)
             {
                 // The monitor is bound to the reader selected when it starts; a later change of
                 // selection does not move it to another reader.
-                _cardDetector = CardMonitor.Monitor((comboBoxDevices.SelectedItem as PcscDevice)?.Name);
-                _cardDetector.Attached += (sender, e) =>
+                _cardMonitor = CardMonitor.Monitor((comboBoxDevices.SelectedItem as PcscDevice)?.Name);
+                _cardMonitor.Attached += (sender, e) =>
                 {
                     wizpgDevice.BeginInvoke(new Action(ValidateDevicePage));
                 };
-                _cardDetector.Detached += (sender, e) =>
+                _cardMonitor.Detached += (sender, e) =>
                 {
                     wizpgDevice.BeginInvoke(new Action(ValidateDevicePage));
                 };
-                _cardDetector.Error += (sender, e) =>
+                _cardMonitor.Error += (sender, e) =>
                 {
                     // Errors are raised off the UI thread, so both the state change and the
                     // cancellation are posted to it.
@@ -348,9 +348,9 @@ namespace SbFwUpdate
 
         private void CancelCardMonitor()
         {
-            _cardDetector?.Cancel();
-            _cardDetector?.Dispose();
-            _cardDetector = null;
+            _cardMonitor?.Cancel();
+            _cardMonitor?.Dispose();
+            _cardMonitor = null;
         }
 
         #endregion Page: Wait for SECURE BOARD Device
